@@ -89,6 +89,16 @@ public class ProgramTests
     }
 
     [Fact]
+    public void VolumesAreListedBeforeTheDrivePrompt()
+    {
+        var run = Start(PastGuidance + "\rk");
+
+        Assert.DoesNotContain("Unable to list volumes.", run.Screen);
+        Assert.Contains("Drive  Type       FileSystem  VolumeName                 Size(GB)  FreeSpace(GB)", run.Screen);
+        Assert.Matches(@"\n/      Fixed      \S+ +/ +\d+\.\d\d +\d+\.\d\d\r", run.Screen);
+    }
+
+    [Fact]
     public void MenuSetsAndShowsWriteProtectionAndLogsEachAction()
     {
         var run = Start(PastGuidance + " f: \r3k1k3k2k3k", logLines: 6);
