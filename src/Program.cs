@@ -35,11 +35,10 @@ internal static class Program
         Console.Clear();
     }
     /// <summary>
-    /// The date and the time are read by separate calls to DateTime.Now. A log line written exactly
-    /// at midnight can therefore pair the old date with the new time.
+    /// The date and the time come from one reading of DateTime.Now, so a log line written at
+    /// midnight never pairs the old date with the new time.
     /// </summary>
-    private static string NowDate() => DateTime.Now.ToString("yyyy-MM-dd");
-    private static string NowHM() => DateTime.Now.ToString("HH:mm");
+    private static string NowDateHM() => DateTime.Now.ToString("yyyy-MM-dd HH:mm");
     private static string Stamp() => DateTime.Now.ToString("yyyy-MM-dd_HH-mm");
 
     // ---------- Entry ----------
@@ -124,17 +123,17 @@ internal static class Program
                         if (val == null)
                         {
                             WriteBlue("Write Protection is NOT SET.");
-                            AppendLine(logFile, NowDate() + " " + NowHM() + " - Write Protection status: NOT SET");
+                            AppendLine(logFile, NowDateHM() + " - Write Protection status: NOT SET");
                         }
                         else if (val == 1)
                         {
                             WriteBlue("USB Write Protection is ENABLED.");
-                            AppendLine(logFile, NowDate() + " " + NowHM() + " - Write Protection status: ENABLED");
+                            AppendLine(logFile, NowDateHM() + " - Write Protection status: ENABLED");
                         }
                         else
                         {
                             WriteBlue("USB Write Protection is DISABLED.");
-                            AppendLine(logFile, NowDate() + " " + NowHM() + " - Write Protection status: DISABLED");
+                            AppendLine(logFile, NowDateHM() + " - Write Protection status: DISABLED");
                         }
                     }
                     BackToMenuPause();
@@ -319,7 +318,7 @@ internal static class Program
     // ---------- Log helpers ----------
     private static void AppendLog(string file, string what)
     {
-        string ts = NowDate() + " " + NowHM() + " - " + what;
+        string ts = NowDateHM() + " - " + what;
         // Each call opens, appends to and closes the file. An entry is therefore on disk as soon
         // as the action finishes, even if the window is closed later.
         File.AppendAllText(file, ts + Environment.NewLine, Encoding.UTF8);
