@@ -100,15 +100,28 @@ internal static class Program
             {
                 case '1':
                     // The registry write runs before the log line and the confirmation, so a
-                    // failed write never logs success. The exception is not caught here.
-                    SetWriteProtect(1);
+                    // failed write never logs success. A failure, such as missing administrator
+                    // rights, is shown instead and the menu comes back.
+                    try { SetWriteProtect(1); }
+                    catch (Exception ex)
+                    {
+                        WriteBlue("Failed to enable USB Write Protection - " + ex.Message);
+                        BackToMenuPause();
+                        break;
+                    }
                     AppendLog(logFile, "USB Write Protection ENABLED");
                     WriteGreen("USB Write Protection is now ENABLED");
                     BackToMenuPause();
                     break;
 
                 case '2':
-                    SetWriteProtect(0);
+                    try { SetWriteProtect(0); }
+                    catch (Exception ex)
+                    {
+                        WriteBlue("Failed to disable USB Write Protection - " + ex.Message);
+                        BackToMenuPause();
+                        break;
+                    }
                     AppendLog(logFile, "USB Write Protection DISABLED");
                     WriteGreen("USB Write Protection is now DISABLED");
                     BackToMenuPause();

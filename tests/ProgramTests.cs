@@ -25,25 +25,31 @@ public class ProgramTests
 
     /// <summary>
     /// Runs the program with the keys typed ahead. With logLines set, the run is ended once the log
-    /// holds that many lines; otherwise it must end by itself.
+    /// holds that many lines; otherwise it must end by itself. Without administrator rights the
+    /// registry's LocalMachine folder is read-only, as Mono's own is to a user, and root runs with
+    /// its capabilities dropped.
     /// </summary>
-    private static Run Start(string keys, int logLines = 0, string? storedWriteProtect = null)
+    private static Run Start(string keys, int logLines = 0, string? storedWriteProtect = null, bool administrator = true)
     {
         var dir = Directory.CreateTempSubdirectory("usbwb").FullName;
-        var policies = Path.Combine(dir, "LocalMachine/system/currentcontrolset/control/storagedevicepolicies");
+        var registry = administrator ? dir : Directory.CreateDirectory(Path.Combine(dir, "registry")).FullName;
+        if (!administrator) File.SetUnixFileMode(Directory.CreateDirectory(Path.Combine(registry, "LocalMachine")).FullName, UnixFileMode.UserRead | UnixFileMode.UserExecute);
+        var policies = Path.Combine(registry, "LocalMachine/system/currentcontrolset/control/storagedevicepolicies");
         if (storedWriteProtect != null)
         {
             Directory.CreateDirectory(policies);
             File.WriteAllText(Path.Combine(policies, "values.xml"), "<values><value name=\"WriteProtect\" type=\"string\">" + storedWriteProtect + "</value></values>");
         }
-        var info = new ProcessStartInfo("script", new[] { "-qec", "mono \"" + Exe + "\"", "/dev/null" })
+        var command = new[] { "script", "-qec", "mono \"" + Exe + "\"", "/dev/null" };
+        if (!administrator && Environment.IsPrivilegedProcess) command = new[] { "setpriv", "--bounding-set=-all" }.Concat(command).ToArray();
+        var info = new ProcessStartInfo(command[0], command.Skip(1))
         {
             WorkingDirectory = dir,
             RedirectStandardInput = true,
             RedirectStandardOutput = true,
         };
         info.Environment["TERM"] = "xterm";
-        info.Environment["MONO_REGISTRY_PATH"] = dir;
+        info.Environment["MONO_REGISTRY_PATH"] = registry;
         using var process = Process.Start(info)!;
         var screen = process.StandardOutput.ReadToEndAsync();
         process.StandardInput.Write(keys);
@@ -112,6 +118,18 @@ public class ProgramTests
         foreach (var shown in new[] { "Write Protection is NOT SET.", "USB Write Protection is now ENABLED", "USB Write Protection is ENABLED.", "USB Write Protection is now DISABLED", "USB Write Protection is DISABLED." })
             Assert.Contains(shown, run.Screen);
         Assert.Contains("name=\"WriteProtect\"\ntype=\"int\">0</value>", run.Registry);
+    }
+
+    [Fact]
+    public void WithoutAdministratorRightsAFailedChangeIsShownAndTheMenuComesBack()
+    {
+        var run = Start(PastGuidance + "f\r1k2k3k", logLines: 2, administrator: false);
+
+        Assert.Contains("Failed to enable USB Write Protection - ", run.Screen);
+        Assert.Contains("Failed to disable USB Write Protection - ", run.Screen);
+        Assert.DoesNotContain("is now", run.Screen);
+        Assert.Equal(2, run.Log.Split('\n', StringSplitOptions.RemoveEmptyEntries).Length);
+        Assert.EndsWith(" - Write Protection status: NOT SET" + Environment.NewLine, run.Log);
     }
 
     [Fact]
