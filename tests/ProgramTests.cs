@@ -32,9 +32,8 @@ public class ProgramTests
     private static Run Start(string keys, int logLines = 0, string? storedWriteProtect = null, bool administrator = true)
     {
         var dir = Directory.CreateTempSubdirectory("usbwb").FullName;
-        var registry = administrator ? dir : Directory.CreateDirectory(Path.Combine(dir, "registry")).FullName;
-        if (!administrator) File.SetUnixFileMode(Directory.CreateDirectory(Path.Combine(registry, "LocalMachine")).FullName, UnixFileMode.UserRead | UnixFileMode.UserExecute);
-        var policies = Path.Combine(registry, "LocalMachine/system/currentcontrolset/control/storagedevicepolicies");
+        if (!administrator) File.SetUnixFileMode(Directory.CreateDirectory(Path.Combine(dir, "LocalMachine")).FullName, UnixFileMode.UserRead | UnixFileMode.UserExecute);
+        var policies = Path.Combine(dir, "LocalMachine/system/currentcontrolset/control/storagedevicepolicies");
         if (storedWriteProtect != null)
         {
             Directory.CreateDirectory(policies);
@@ -49,7 +48,7 @@ public class ProgramTests
             RedirectStandardOutput = true,
         };
         info.Environment["TERM"] = "xterm";
-        info.Environment["MONO_REGISTRY_PATH"] = registry;
+        info.Environment["MONO_REGISTRY_PATH"] = dir;
         using var process = Process.Start(info)!;
         var screen = process.StandardOutput.ReadToEndAsync();
         process.StandardInput.Write(keys);
