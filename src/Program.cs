@@ -331,10 +331,9 @@ internal static class Program
     // ---------- Log helpers ----------
     private static void AppendLog(string file, string what)
     {
-        string ts = NowDateHM() + " - " + what;
         // Each call opens, appends to and closes the file. An entry is therefore on disk as soon
         // as the action finishes, even if the window is closed later.
-        File.AppendAllText(file, ts + Environment.NewLine, Encoding.UTF8);
+        File.AppendAllText(file, NowDateHM() + " - " + what + Environment.NewLine, Encoding.UTF8);
     }
     private static void AppendLine(string file, string line)
     {
